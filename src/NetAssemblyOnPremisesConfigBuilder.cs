@@ -78,7 +78,7 @@ namespace NetAssemblyEnvironment
             using (var stringWriter = new StringWriter())
             using (var xmlWriter = XmlWriter.Create(stringWriter, settings))
             {
-                serializer.Serialize(stringWriter, cfg);
+                serializer.Serialize(xmlWriter, cfg);
                 return stringWriter.ToString();
             }
         }
