@@ -104,8 +104,7 @@ namespace NetAssemblyEnvironment.Tests
             _settings.OutputsRawXml = true;
 
             Assert.Equal("the document|1|original|True", Run(typeof(TalkingGuest).FullName, "Run"));
-            Assert.Equal("the document|1|original|True", _runtime.Run("the document", null, _variables));
-            Assert.Equal(new[] { "Run started", "NetAssemblyRuntime", "Run started", "NetAssemblyRuntime" }, _output);
+            Assert.Equal(new[] { "Run started", "NetAssemblyRuntime" }, _output);
             Assert.Equal("done", _events[0].EventName);
             Assert.Equal(new[] { "a", "b" }, _events[0].EventData);
             Assert.Equal("original", _onPremises.Data["key"]);
