@@ -67,7 +67,7 @@ namespace NetAssemblyEnvironment
                 var configEntry = new ConfigDTO.ConfigEntry
                 {
                     Name = kv.Key,
-                    ValueAsString = value.ToString(),
+                    ValueAsString = value is double || value is float ? ((IFormattable)value).ToString("R", null) : value.ToString(),
                     ValueType = value.GetType().FullName
                 };
                 cfg.ConfigList.Add(configEntry);

@@ -49,7 +49,7 @@ namespace NetAssemblyEnvironment.Tests
         {
             var builder = new NetAssemblyOnPremisesConfigBuilder();
             builder.Data["int"] = 5;
-            builder.Data["double"] = 2.5;
+            builder.Data["double"] = 1.0 / 3;
             builder.Data["bool"] = true;
             builder.Data["text"] = "a\r\nb";
             builder.Data["none"] = null;
@@ -57,7 +57,7 @@ namespace NetAssemblyEnvironment.Tests
             var copy = new NetAssemblyOnPremisesConfigBuilder();
             copy.FromXml(builder.ToXml());
 
-            Assert.Equal(new Dictionary<string, object> { ["int"] = 5, ["double"] = 2.5, ["bool"] = true, ["text"] = "a\r\nb", ["none"] = "" }, copy.Data);
+            Assert.Equal(new Dictionary<string, object> { ["int"] = 5, ["double"] = 1.0 / 3, ["bool"] = true, ["text"] = "a\r\nb", ["none"] = "" }, copy.Data);
         }
 
         [Fact]
