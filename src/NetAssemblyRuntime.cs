@@ -61,8 +61,8 @@ namespace NetAssemblyEnvironment
                 // Settings must be set with SetSettings first; the builders cross into the child
                 // domain by serialization or by proxy according to their type.
                 return runner.Run(
-                    (NetAssemblyRuntimeConfigBuilder)_templateSettings, 
-                    (NetAssemblyOnPremisesConfigBuilder)_onPremisesSettings, 
+                    _templateSettings, 
+                    _onPremisesSettings, 
                     new RunController(new TaskRuntimeCallbacks(OnDebugOutputProduced, OnEventProduced), () => shutDownToken.IsCancellationRequested), 
                     inputDocument, 
                     inputVariables);

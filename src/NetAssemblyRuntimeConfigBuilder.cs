@@ -195,16 +195,13 @@ namespace NetAssemblyEnvironment
             using (var reader = new StringReader(configurationXml))
             using (var xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
             {
-                var cfg = (ConfigDTO)serializer.Deserialize(xmlReader);
-                _config = cfg;
+                _config = (ConfigDTO)serializer.Deserialize(xmlReader);
             }
 
         }
 
         public string ToXml()
         {
-            var cfg = _config;
-
             var serializer = new XmlSerializer(typeof(ConfigDTO));
             var settings = new XmlWriterSettings();
             // Entitizing newlines keeps them intact when the XML is read back.
@@ -212,7 +209,7 @@ namespace NetAssemblyEnvironment
             using (var textWriter = new StringWriter())
             using (var xmlWriter = XmlWriter.Create(textWriter, settings))
             {
-                serializer.Serialize(xmlWriter, cfg);
+                serializer.Serialize(xmlWriter, _config);
                 return textWriter.ToString();
             }
         }
