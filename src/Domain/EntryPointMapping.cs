@@ -23,7 +23,7 @@ namespace NetAssemblyEnvironment.Domain
             // variables pattern only if it begins with "inputVar"; otherwise it falls through to
             // the on-premises pattern. Patterns are not anchored at the end and are
             // case-insensitive.
-            var matches = new[] {
+            var matchers = new[] {
                 new { pattern = "(in|input)Doc.*", fn = OnInputDocument },
                 new { pattern = "(in|input)Var.*", fn = OnInputVariables },
                 new { pattern = "(in|input).*Pr.*Var.*", fn = OnInputOnPremisesVariables },
@@ -31,7 +31,7 @@ namespace NetAssemblyEnvironment.Domain
                 new { pattern = ".*event.*", fn = OnSendEventFnc },
                 new { pattern = ".*Canc.*Req.*", fn = OnCancellationRequestedFnc }                
             };
-            foreach (var matcher in matches)
+            foreach (var matcher in matchers)
             {
                 if (new Regex(matcher.pattern, RegexOptions.IgnoreCase).Match(parameterName).Success)
                 {

@@ -33,7 +33,7 @@ namespace NetAssemblyEnvironment.Infrastructure
             // a file named after the assembly in the current directory.
             AppDomain.CurrentDomain.AssemblyResolve += (_, requestedAssembly) => {
                 var assemblyName = new AssemblyName(requestedAssembly.Name);
-                var res = AppDomain.CurrentDomain.GetAssemblies().Where(ta => ta.GetName().Name == assemblyName.Name).FirstOrDefault();
+                var res = AppDomain.CurrentDomain.GetAssemblies().Where(loadedAssembly => loadedAssembly.GetName().Name == assemblyName.Name).FirstOrDefault();
                 if (res == null)
                 {
                     var asmBytes = templateSettings.GetAssembly(assemblyName.Name);
@@ -75,26 +75,26 @@ namespace NetAssemblyEnvironment.Infrastructure
             var entryMethodArgs = new List<object>();
             var methodParams = mtd.GetParameters();
 
-            var ml = new EntryPointMapping();
+            var mapping = new EntryPointMapping();
 
-            ml.OnInputDocument += () => { entryMethodArgs.Add(inputDocument); };
-            ml.OnInputVariables += () => { entryMethodArgs.Add(inputVariables); };
+            mapping.OnInputDocument += () => { entryMethodArgs.Add(inputDocument); };
+            mapping.OnInputVariables += () => { entryMethodArgs.Add(inputVariables); };
             // The guest gets a copy, so its changes do not reach the on-premises settings.
-            ml.OnInputOnPremisesVariables += () => { entryMethodArgs.Add(new Dictionary<string, object>(onPremisesSettings.Data)); };
-            ml.OnWriteStdOutFnc += () => { entryMethodArgs.Add((Action<string>)(runController.WriteStdOut)); };
-            ml.OnSendEventFnc += () => {
+            mapping.OnInputOnPremisesVariables += () => { entryMethodArgs.Add(new Dictionary<string, object>(onPremisesSettings.Data)); };
+            mapping.OnWriteStdOutFnc += () => { entryMethodArgs.Add((Action<string>)(runController.WriteStdOut)); };
+            mapping.OnSendEventFnc += () => {
                 entryMethodArgs.Add((Action<string, string[]>)(
                     (string eventName, string[] eventData) => {
                         runController.SendEvent(new BusinessEvent(eventName, eventData));
                     }));
             };
-            ml.OnCancellationRequestedFnc += () => { entryMethodArgs.Add((Func<bool>)runController.IsCancellationRequested); };
-            ml.OnDefault += () => { entryMethodArgs.Add(null); };
+            mapping.OnCancellationRequestedFnc += () => { entryMethodArgs.Add((Func<bool>)runController.IsCancellationRequested); };
+            mapping.OnDefault += () => { entryMethodArgs.Add(null); };
             // Exactly one argument is added per parameter and in the same order, which keeps the
             // arguments aligned with the method's signature.
             foreach (var param in methodParams)
             {
-                ml.MapParameters(param.Name);
+                mapping.MapParameters(param.Name);
             }
             var result = mtd.Invoke(instance, entryMethodArgs.ToArray());
             if (templateSettings.OutputsRawXml && result is string)
